@@ -1,6 +1,5 @@
 using System.Net.Http;
 using MileVik.Viewer.Core.Api;
-using MileVik.Viewer.Core.Platform;
 using MileVik.Viewer.Core.Storage;
 
 namespace MileVik.Viewer.Services;

@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using MileVik.Viewer.Core.Platform;
 
 namespace MileVik.Viewer.Services;
 

@@ -11,6 +11,7 @@ public sealed partial class ShellViewModel : ObservableObject
     public ShellViewModel(AppServices services)
     {
         _services = services;
+        IsFullScreen = services.Settings.StartFullScreen;
 
         ConnectViewModel connect = new(services, OnSignedIn);
         Current = connect;

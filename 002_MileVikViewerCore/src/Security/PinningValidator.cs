@@ -6,6 +6,11 @@ namespace MileVik.Viewer.Core.Security;
 
 public sealed class CertificateMismatchException : Exception
 {
+    /// <summary>Builds the exception for the hub, keyed as in <see cref="CertificatePinStore.Key"/>, whose certificate changed.</summary>
+    public CertificateMismatchException(string hubKey)
+        : base($"The Hub at {hubKey} presented a different certificate from the one this PC trusted before.")
+        => HubKey = hubKey;
+
     public string HubKey { get; } = "";
 }
 
