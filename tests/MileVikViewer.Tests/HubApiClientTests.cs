@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Headers;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
@@ -47,12 +46,7 @@ public class HubApiClientTests
     public async Task A_closed_port_reads_as_unreachable()
     {
         using var dir = new TempFolder();
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-
-        using var api = new HubApiClient(new HubEndpoint("127.0.0.1", port), new CertificatePinStore(dir.File("pins.json")));
+        using var api = new HubApiClient(new HubEndpoint("127.0.0.1", TestHub.ClosedPort()), new CertificatePinStore(dir.File("pins.json")));
         Assert.False(await api.CheckReachableAsync());
     }
 

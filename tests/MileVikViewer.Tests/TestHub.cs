@@ -1,7 +1,10 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using MileVik.Hub;
 using MileVik.Viewer.Core.Api;
 using MileVik.Viewer.Core.Security;
+using MileVik.Viewer.Services;
 
 namespace MileVik.Viewer.Tests;
 
@@ -15,6 +18,7 @@ public sealed class TestHub : IAsyncDisposable
     public const string Operator = "operator", OperatorPassword = "hub-operator-2";
     public const string Guard = "guard", GuardPassword = "hub-guard-3";
 
+    private static readonly object EnvironmentGate = new();
     private HubServer _server = null!;
 
     private TestHub() { }
@@ -64,6 +68,26 @@ public sealed class TestHub : IAsyncDisposable
         var api = Client();
         await api.LoginAsync(username, password);
         return api;
+    }
+
+    /// <summary>The viewer's services, with their data folder (MILEVIK_VIEWER_DATA) in this test's folder.</summary>
+    public AppServices NewServices()
+    {
+        lock (EnvironmentGate)
+        {
+            Environment.SetEnvironmentVariable("MILEVIK_VIEWER_DATA", Folder.File("viewer"));
+            return new AppServices();
+        }
+    }
+
+    /// <summary>A loopback port that nothing listens on.</summary>
+    public static int ClosedPort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     /// <summary>The last code that the Hub "emailed".</summary>
