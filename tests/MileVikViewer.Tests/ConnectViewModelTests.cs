@@ -19,6 +19,14 @@ public class ConnectViewModelTests
         return vm;
     }
 
+    /// <summary>A view model that has added the stand-in and signed in as the administrator, keeping the password.</summary>
+    private async Task<ConnectViewModel> SignedInAsync(TestHub hub, AppServices services)
+    {
+        var vm = await AddedAsync(hub, services);
+        await SignInAsync(vm, TestHub.Admin, TestHub.AdminPassword);
+        return vm;
+    }
+
     private static async Task SignInAsync(ConnectViewModel vm, string username, string password, bool keep = true)
     {
         (vm.Username, vm.Password, vm.KeepSignedIn) = (username, password, keep);
@@ -107,8 +115,7 @@ public class ConnectViewModelTests
     {
         await using var hub = await TestHub.StartAsync();
         using (var services = hub.NewServices())
-        using (var vm = await AddedAsync(hub, services))
-            await SignInAsync(vm, TestHub.Admin, TestHub.AdminPassword);
+        using (await SignedInAsync(hub, services)) { }
         _signedIn[0].Dispose();
         var firstToken = _signedIn[0].Api.Token;
 
@@ -138,8 +145,7 @@ public class ConnectViewModelTests
     {
         await using var hub = await TestHub.StartAsync();
         using var services = hub.NewServices();
-        using var vm = await AddedAsync(hub, services);
-        await SignInAsync(vm, TestHub.Admin, TestHub.AdminPassword);
+        using var vm = await SignedInAsync(hub, services);
         _signedIn[0].Dispose();
 
         await hub.RestartAsync(newCertificate: true);
@@ -162,8 +168,7 @@ public class ConnectViewModelTests
     {
         await using var hub = await TestHub.StartAsync();
         using var services = hub.NewServices();
-        using var vm = await AddedAsync(hub, services);
-        await SignInAsync(vm, TestHub.Admin, TestHub.AdminPassword);
+        using var vm = await SignedInAsync(hub, services);
         using var session = _signedIn[0];
         var expired = 0;
         session.SessionExpired += () => expired++;
