@@ -14,6 +14,7 @@ namespace MileVik.Hub;
 public sealed class HubServer : IAsyncDisposable
 {
     private const string CallerKey = "caller";
+    private static readonly FileExtensionContentTypeProvider ContentTypes = new();
 
     private readonly HubData _data;
     private readonly string _folder;
@@ -159,7 +160,7 @@ public sealed class HubServer : IAsyncDisposable
             var sha256 = Convert.ToHexStringLower(SHA256.HashData(bytes));
             var auditId = Guid.NewGuid().ToString("N");
             var clip = _data.Clips.First(c => c.Id == id);
-            Append("audit.log", $"{DateTimeOffset.UtcNow:O} export clip {id} by {((HubCaller)ctx.Items[CallerKey]!).Username} sha256 {sha256} audit {auditId}");
+            Append("audit.log", $"{DateTimeOffset.UtcNow:O} export clip {id} by {Caller(ctx).Username} sha256 {sha256} audit {auditId}");
             ctx.Response.Headers["X-Milevik-Export-Sha256"] = sha256;
             ctx.Response.Headers["X-Milevik-Export-Audit-Id"] = auditId;
             return Results.File(bytes, ContentType(path), $"clip-{id}-{clip.StartTime:yyyyMMdd-HHmmss}{Path.GetExtension(path)}");
@@ -206,7 +207,10 @@ public sealed class HubServer : IAsyncDisposable
             await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
     }
 
-    private static IResult? NoPlayback(HttpContext ctx) => ((HubCaller)ctx.Items[CallerKey]!).CanPlayback
+    /// <summary>Who the request's token names; set by AuthenticateAsync for every api/ call past sign-in.</summary>
+    private static HubCaller Caller(HttpContext ctx) => (HubCaller)ctx.Items[CallerKey]!;
+
+    private static IResult? NoPlayback(HttpContext ctx) => Caller(ctx).CanPlayback
         ? null
         : Results.Json(new { message = "Your account is not allowed to play back recordings." }, statusCode: 403);
 
@@ -218,12 +222,12 @@ public sealed class HubServer : IAsyncDisposable
     private string? StoredClip(int id)
         => _data.Clips.FirstOrDefault(c => c.Id == id) is { } clip && File.Exists(MediaPath(clip.Media)) ? MediaPath(clip.Media) : null;
 
-    private long SizeOf(HubClip clip) => File.Exists(MediaPath(clip.Media)) ? new FileInfo(MediaPath(clip.Media)).Length : 0;
+    private long SizeOf(HubClip clip) => new FileInfo(MediaPath(clip.Media)) is { Exists: true } file ? file.Length : 0;
 
     private string MediaPath(string name) => Path.Combine(_folder, "media", name);
 
     private static string ContentType(string path)
-        => new FileExtensionContentTypeProvider().TryGetContentType(path, out var type) ? type : "application/octet-stream";
+        => ContentTypes.TryGetContentType(path, out var type) ? type : "application/octet-stream";
 
     private void Append(string file, string line)
     {
