@@ -35,4 +35,29 @@ public class ClipProxyTests
         using var unknownHub = await http.GetAsync(url.Replace(parts[5], Guid.NewGuid().ToString()));
         Assert.Equal(HttpStatusCode.NotFound, unknownHub.StatusCode);
     }
+
+    [Fact]
+    public async Task Dispose_on_a_UI_thread_returns_while_the_player_holds_its_connection()
+    {
+        await using var hub = await TestHub.StartAsync();
+        using var services = hub.NewServices();
+        var saved = new SavedHub { Label = "Yard", Host = "127.0.0.1", Port = hub.Port };
+        using var session = new HubSession(saved, await hub.SignedInClientAsync(), services);
+        using var http = new HttpClient();
+        using var playing = await http.GetAsync(services.ClipProxy.UrlFor(session, 101), HttpCompletionOption.ResponseHeadersRead);
+
+        var ui = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new BlockedUiContext());
+            services.ClipProxy.Dispose();
+        }) { IsBackground = true };
+        ui.Start();
+        Assert.True(ui.Join(TimeSpan.FromSeconds(5)), "ClipProxy.Dispose did not return on a UI thread");
+    }
+
+    /// <summary>A UI thread's context while that thread is blocked in a call: work posted to it never runs.</summary>
+    private sealed class BlockedUiContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) { }
+    }
 }

@@ -132,7 +132,9 @@ public sealed class ClipProxy : IDisposable
         using CancellationTokenSource cts = new(TimeSpan.FromSeconds(1));
         try
         {
-            app.StopAsync(cts.Token).GetAwaiter().GetResult();
+            // Run free of the caller's SynchronizationContext: on the UI thread, the stop's continuations would
+            // otherwise wait for the very thread that is blocked here.
+            Task.Run(() => app.StopAsync(cts.Token)).GetAwaiter().GetResult();
         }
         catch (OperationCanceledException)
         {
