@@ -110,11 +110,14 @@ public sealed class HubServer : IAsyncDisposable
 
         app.MapPost("/api/auth/2fa/verify", (VerifyBody body) =>
         {
-            if (_pending.TryGetValue(body.PendingToken, out var pending) && pending.Code is { } code
-                && CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(code), Encoding.UTF8.GetBytes(body.Code))
-                && _pending.TryRemove(body.PendingToken, out _))
-                return Results.Ok(new { token = _tokens.Issue(pending.Account) });
-            return Results.Json(new { message = "That code is not right. Check it, or have a new one emailed." }, statusCode: 401);
+            // An unknown or used pending sign-in is 401; a wrong code for a pending one is 400 with a message to show.
+            if (!_pending.TryGetValue(body.PendingToken, out var pending)) return Results.Unauthorized();
+            if (pending.Code is not { } code
+                || !CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(code), Encoding.UTF8.GetBytes(body.Code)))
+                return Results.BadRequest(new { message = "That code is not right. Check it, or have a new one emailed." });
+            return _pending.TryRemove(body.PendingToken, out _)
+                ? Results.Ok(new { token = _tokens.Issue(pending.Account) })
+                : Results.Unauthorized();
         });
 
         app.MapGet("/api/cameras", () => _data.Cameras);

@@ -1,5 +1,5 @@
 // Stand-in for the MileVik Hub, the recording server that the viewer talks to, which can't be had
-// here. It answers only the calls that HubApiClient makes (shared/HUB.md), and does their real work
+// here. It answers only the calls that HubApiClient makes (HubServer.cs), and does their real work
 // from its data folder: accounts, signed tokens, cameras, clips, ranges, exports, live JPEG frames.
 //
 //   dotnet run --project stubs/MileVikHub [--port 8443] [--data stubs/MileVikHub/data]

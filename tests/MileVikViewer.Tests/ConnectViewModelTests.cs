@@ -100,7 +100,7 @@ public class ConnectViewModelTests
 
         vm.Code = hub.LastEmailedCode() == "123456" ? "654321" : "123456";
         await vm.VerifyCodeCommand.ExecuteAsync(null);
-        Assert.NotEmpty(vm.Error);
+        Assert.Equal("That code is not right. Check it, or have a new one emailed.", vm.Error);
         Assert.Empty(_signedIn);
 
         vm.Code = hub.LastEmailedCode();
@@ -145,8 +145,12 @@ public class ConnectViewModelTests
     {
         await using var hub = await TestHub.StartAsync();
         using var services = hub.NewServices();
+        await using var other = await TestHub.StartAsync();
         using var vm = await SignedInAsync(hub, services);
         _signedIn[0].Dispose();
+        vm.ShowAddHubCommand.Execute(null);
+        vm.NewAddress = $"127.0.0.1:{other.Port}";
+        await vm.AddHubCommand.ExecuteAsync(null);
 
         await hub.RestartAsync(newCertificate: true);
         var saved = vm.Hubs[0];
@@ -155,6 +159,13 @@ public class ConnectViewModelTests
         Assert.EndsWith("If you know the Hub was reinstalled or replaced, you can trust its new certificate.", vm.Error);
         Assert.Contains(hub.Endpoint.Key, vm.Error);
         Assert.Single(_signedIn);
+
+        // Another Hub, whose certificate never changed, takes the offer away with the error.
+        await vm.ConnectCommand.ExecuteAsync(vm.Hubs[1]);
+        Assert.False(vm.CertificateProblem);
+        Assert.NotNull(services.Pins.PinFor(other.Endpoint.Key));
+        await vm.ConnectCommand.ExecuteAsync(saved);
+        Assert.True(vm.CertificateProblem);
 
         vm.TrustNewCertificateCommand.Execute(null);
         Assert.False(vm.CertificateProblem);

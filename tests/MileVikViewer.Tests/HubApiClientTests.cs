@@ -83,7 +83,7 @@ public class HubApiClientTests
         await api.SendTwoFactorEmailCodeAsync(login.PendingToken!);
         var code = hub.LastEmailedCode();
         var wrong = await Assert.ThrowsAsync<HubApiException>(() => api.VerifyTwoFactorAsync(login.PendingToken!, code == "000000" ? "111111" : "000000"));
-        Assert.True(wrong.IsUnauthorized);
+        Assert.Equal((400, "That code is not right. Check it, or have a new one emailed."), (wrong.StatusCode, wrong.Message));
         Assert.Null(api.Token);
         var unknown = await Assert.ThrowsAsync<HubApiException>(() => api.SendTwoFactorEmailCodeAsync("unknown"));
         Assert.True(unknown.IsUnauthorized);

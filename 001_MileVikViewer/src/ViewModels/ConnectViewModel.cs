@@ -127,6 +127,7 @@ public sealed partial class ConnectViewModel : ObservableObject, IDisposable
         SelectedHub = hub;
         Error = "";
         Notice = "";
+        CertificateProblem = false;
 
         // Passing no cancellation token means a manual attempt runs to completion even if the
         // window starts another action.

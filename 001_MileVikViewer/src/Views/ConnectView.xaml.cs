@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using MileVik.Viewer.ViewModels;
@@ -15,9 +16,15 @@ public partial class ConnectView : UserControl
         if (DataContext is ConnectViewModel vm) vm.Password = PasswordInput.Password;
     }
 
-    /// <summary>Leaving the sign-in step clears the password there, as the view model does.</summary>
-    private void OnPasswordVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+    /// <summary>The box follows the view model: when the view model drops the password, the box is cleared too.</summary>
+    private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
     {
-        if (!PasswordInput.IsVisible) PasswordInput.Clear();
+        if (e.OldValue is ConnectViewModel old) old.PropertyChanged -= OnViewModelChanged;
+        if (e.NewValue is ConnectViewModel vm) vm.PropertyChanged += OnViewModelChanged;
+    }
+
+    private void OnViewModelChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(ConnectViewModel.Password) && sender is ConnectViewModel { Password: "" }) PasswordInput.Clear();
     }
 }
