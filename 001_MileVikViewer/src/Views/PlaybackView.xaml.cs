@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using MileVik.Viewer.ViewModels;
 
 namespace MileVik.Viewer.Views;
@@ -46,5 +47,11 @@ public partial class PlaybackView : UserControl
         if (ViewModel is not { } vm) return;
         vm.IsScrubbing = false;
         vm.SeekTo(Timeline.Value);
+    }
+
+    /// <summary>A click on the track moves the thumb to the point and seeks there; a thumb drag seeks when it ends instead.</summary>
+    private void OnTimelineClicked(object sender, MouseButtonEventArgs e)
+    {
+        if (ViewModel is { IsScrubbing: false } vm) vm.SeekTo(Timeline.Value);
     }
 }
