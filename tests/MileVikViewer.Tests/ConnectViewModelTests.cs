@@ -111,6 +111,30 @@ public class ConnectViewModelTests
     }
 
     [Fact]
+    public async Task Auto_connect_that_meets_two_factor_keeps_the_saved_password()
+    {
+        await using var hub = await TestHub.StartAsync();
+        using var services = hub.NewServices();
+        using var vm = await AddedAsync(hub, services);
+        await SignInAsync(vm, TestHub.Operator, TestHub.OperatorPassword);
+        await vm.EmailCodeCommand.ExecuteAsync(null);
+        vm.Code = hub.LastEmailedCode();
+        await vm.VerifyCodeCommand.ExecuteAsync(null);
+        _signedIn[0].Dispose();
+
+        // The restarted Hub refuses the saved token, so the saved password meets two-factor again.
+        await hub.RestartAsync(newCertificate: false);
+        using var again = new ConnectViewModel(services, _signedIn.Add);
+        await again.AutoConnectAsync();
+        Assert.Equal(ConnectStep.TwoFactor, again.Step);
+        await again.EmailCodeCommand.ExecuteAsync(null);
+        again.Code = hub.LastEmailedCode();
+        await again.VerifyCodeCommand.ExecuteAsync(null);
+        using var session = _signedIn[1];
+        Assert.Equal(TestHub.OperatorPassword, HubStore.Unprotect(session.Hub.ProtectedPassword));
+    }
+
+    [Fact]
     public async Task Auto_connect_signs_in_with_the_saved_session_then_with_the_saved_password()
     {
         await using var hub = await TestHub.StartAsync();

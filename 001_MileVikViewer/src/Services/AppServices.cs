@@ -109,7 +109,7 @@ public sealed class AppServices : IDisposable
                 return JsonSerializer.Deserialize<ViewerSettings>(File.ReadAllText(_settingsPath)) ?? new ViewerSettings();
             }
         }
-        catch (Exception ex) when (ex is IOException or JsonException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
             Log.Warn("Settings unreadable, using defaults", ex);
         }

@@ -428,10 +428,10 @@ public sealed partial class ConnectViewModel : ObservableObject, IDisposable
     {
         hub.Username = Username.Trim();
         // The password is remembered only when asked for and not empty; otherwise any previously
-        // saved one is cleared.
-        hub.ProtectedPassword = KeepSignedIn && !string.IsNullOrEmpty(Password)
-            ? HubStore.Protect(Password)
-            : null;
+        // saved one is cleared. A silent sign-in that met two-factor typed no password, so the saved
+        // one stays.
+        if (!string.IsNullOrEmpty(Password))
+            hub.ProtectedPassword = KeepSignedIn ? HubStore.Protect(Password) : null;
         // Cleared before the network call so the plain password doesn't stay in the view model.
         Password = "";
 

@@ -150,22 +150,30 @@ public sealed partial class LiveTileViewModel : ObservableObject, IDisposable
                 // Aborting the socket from the watchdog makes the frame reader below throw, which
                 // lands in the general catch and leads to a reconnect.
                 var watchdog = WatchdogAsync(socket, () => Volatile.Read(ref lastFrame), watchdogCts.Token);
-                await foreach (var jpeg in LiveFrameReader.ReadFramesAsync(socket, ct))
+                try
                 {
-                    Volatile.Write(ref lastFrame, Environment.TickCount64);
-                    if (Decode(jpeg) is { } image)
+                    await foreach (var jpeg in LiveFrameReader.ReadFramesAsync(socket, ct))
                     {
-                        if (!gotFrames)
+                        Volatile.Write(ref lastFrame, Environment.TickCount64);
+                        if (Decode(jpeg) is { } image)
                         {
-                            gotFrames = true;
-                            backoff = TimeSpan.FromSeconds(1);   // a good connection resets the backoff
+                            if (!gotFrames)
+                            {
+                                gotFrames = true;
+                                backoff = TimeSpan.FromSeconds(1);   // a good connection resets the backoff
+                            }
+                            ShowFrame(image, ct);
                         }
-                        ShowFrame(image);
                     }
                 }
-                // The reader ended normally, so the watchdog is stopped and awaited before the
-                // socket is disposed by the using.
-                watchdogCts.Cancel();
+                finally
+                {
+                    // Stopped however the reader ends: disposing the source alone would not stop
+                    // the watchdog, which would later abort the disposed socket.
+                    watchdogCts.Cancel();
+                }
+                // The reader ended normally, so the watchdog is awaited before the socket is
+                // disposed by the using.
                 await watchdog;
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -262,8 +270,13 @@ public sealed partial class LiveTileViewModel : ObservableObject, IDisposable
 
     // Latest-wins: drop intermediate frames and post at most one UI update at a time, so a fast stream
     // can't pile events onto the dispatcher.
-    private void ShowFrame(ImageSource image)
+    private void ShowFrame(ImageSource image, CancellationToken ct)
     {
+        // A frame decoded after Restart belongs to the camera this tile no longer shows.
+        if (ct.IsCancellationRequested)
+        {
+            return;
+        }
         // The frame is stored before the flag is claimed, so a post already queued still picks up
         // this newer frame.
         Volatile.Write(ref _pendingFrame, image);
@@ -276,8 +289,8 @@ public sealed partial class LiveTileViewModel : ObservableObject, IDisposable
             // The flag is cleared before reading the frame, so a frame written after this read
             // triggers a fresh post rather than being lost.
             Interlocked.Exchange(ref _uiPostPending, 0);
-            // A post queued before Stop must not bring back the frame that Stop just cleared.
-            if (!_running)
+            // A post queued before Stop or Restart must not bring back the frame they just cleared.
+            if (!_running || ct.IsCancellationRequested)
             {
                 return;
             }
