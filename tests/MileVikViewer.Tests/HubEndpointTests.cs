@@ -14,6 +14,7 @@ public class HubEndpointTests
         Assert.True(HubEndpoint.TryParse(text, out var endpoint));
         Assert.Equal(host, endpoint!.Host);
         Assert.Equal(port, endpoint.Port);
+        Assert.Equal(port, endpoint.BaseUri.Port);
     }
 
     [Theory]

@@ -7,7 +7,8 @@ public sealed partial record HubEndpoint(string Host, int Port = HubEndpoint.Def
 {
     public const int DefaultPort = 8443;
 
-    public Uri BaseUri => new($"https://{Host}:{Port}/");
+    // UriBuilder puts an IPv6 host back in brackets.
+    public Uri BaseUri => new UriBuilder(Uri.UriSchemeHttps, Host, Port).Uri;
 
     public string Key => Security.CertificatePinStore.Key(Host, Port);
 
