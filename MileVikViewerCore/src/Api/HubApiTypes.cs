@@ -7,16 +7,16 @@ using System.Text.Json.Serialization;
 
 namespace MileVik.Viewer.Core.Api;
 
-/// <summary>Response shape for POST <c>/api/login</c>. Either a session token is returned, or a 2FA challenge is pending.</summary>
+/// <summary>Response shape for POST <c>api/auth/login</c>. Either a session token is returned, or a 2FA challenge is pending.</summary>
 public sealed record LoginResponse(string? Token, bool RequiresTwoFactor, string? PendingToken);
 
-/// <summary>Request body for POST <c>/api/login/2fa/verify</c>.</summary>
+/// <summary>Request body for POST <c>api/auth/2fa/verify</c>.</summary>
 public sealed record TwoFactorVerifyRequest(string PendingToken, string Code);
 
-/// <summary>Request body for POST <c>/api/login/2fa/email-code</c>.</summary>
+/// <summary>Request body for POST <c>api/auth/2fa/email-code</c>.</summary>
 public sealed record TwoFactorEmailCodeRequest(string PendingToken);
 
-/// <summary>The operator's persisted multi-camera workstation layout (<c>GET/PUT /api/users/me/hub-layout</c>).</summary>
+/// <summary>The operator's persisted multi-camera workstation layout (<c>GET api/layout</c>).</summary>
 public sealed record HubLayout(string Layout, int[] SlotCameraIds);
 
 /// <summary>An API call failed with a non-success HTTP status. Carries the status so callers can distinguish auth failures (401/403) from transport errors without parsing message text.</summary>
@@ -35,8 +35,8 @@ public sealed class HubApiException : Exception
     public HubApiException(int statusCode, string message) : base(message) => StatusCode = statusCode;
 }
 
-/// <summary>The outcome of a server-side clip export (<c>POST /api/systems/{id}/export</c>) — the MP4/PNG is already on disk server-side; the viewer never receives the bytes.</summary>
-/// <param name="FilePath">Absolute path on the Hub host where the artifact was written.</param>
-/// <param name="Sha256Hex">Hex SHA-256 of the file contents.</param>
+/// <summary>The outcome of a clip export download (<c>GET api/clips/{id}/export</c>), streamed to a file on this PC.</summary>
+/// <param name="FilePath">Path on this PC where the download was saved.</param>
+/// <param name="Sha256Hex">Hex SHA-256 of the file contents, as the Hub reported it.</param>
 /// <param name="AuditId">The id of the audit record the server kept for this export.</param>
 public sealed record ExportResult(string FilePath, string Sha256Hex, string AuditId);
