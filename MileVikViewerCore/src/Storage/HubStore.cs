@@ -17,7 +17,7 @@ public sealed class SavedHub
     public Guid Id { get; set; } = Guid.NewGuid();
     public string Label { get; set; } = "";
     public string Host { get; set; } = "";
-    public int Port { get; set; } = 8443;
+    public int Port { get; set; } = Api.HubEndpoint.DefaultPort;
     public string? Username { get; set; }
     public string? ProtectedToken { get; set; }
     public string? ProtectedPassword { get; set; }
