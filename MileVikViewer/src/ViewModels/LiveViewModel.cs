@@ -140,8 +140,7 @@ public sealed partial class LiveViewModel : ObservableObject, IDisposable
     {
         // Cameras are read before BuildTiles disposes the old tiles, so assignments carry over by
         // position and cells past the new size are dropped.
-        var cameras = Tiles.Select(t => t.Camera).ToList();
-        BuildTiles(cameras.Select(c => (int?)c?.Id).ToArray());
+        BuildTiles(Tiles.Select(t => t.Camera?.Id).ToArray());
         Save();
     }
 

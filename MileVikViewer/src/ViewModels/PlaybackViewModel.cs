@@ -175,7 +175,7 @@ public sealed partial class PlaybackViewModel : ObservableObject, IDisposable
     private void SetDay(string which)
     {
         var day = which == "yesterday" ? DateTime.Today.AddDays(-1) : DateTime.Today;
-        (ToDate, FromDate) = (day, day);
+        FromDate = ToDate = day;
         FromTime = "00:00";
         ToTime = "23:59";
     }
