@@ -10,7 +10,7 @@ namespace MileVik.Viewer.Services;
 /// <summary>The singletons every view model shares: hubs, pins, the clip proxy and the VLC instance.</summary>
 public sealed class AppServices : IDisposable
 {
-    private const string RunKeyName = "MileVikViewer";
+    private const string AppName = "MileVikViewer";
 
     private readonly string _settingsPath;
     private LibVLC? _libVlc;
@@ -24,7 +24,7 @@ public sealed class AppServices : IDisposable
         string? fromEnv = Environment.GetEnvironmentVariable("MILEVIK_VIEWER_DATA");
         DataDirectory = fromEnv is { Length: > 0 }
             ? fromEnv
-            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), RunKeyName);
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppName);
         Directory.CreateDirectory(DataDirectory);
 
         _settingsPath = Path.Combine(DataDirectory, "settings.json");
@@ -80,18 +80,18 @@ public sealed class AppServices : IDisposable
         get
         {
             using RegistryKey? key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
-            return key?.GetValue(RunKeyName) is not null;
+            return key?.GetValue(AppName) is not null;
         }
         set
         {
             using RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")!;
             if (value && Environment.ProcessPath is { } exe)
             {
-                key.SetValue(RunKeyName, $"\"{exe}\"");
+                key.SetValue(AppName, $"\"{exe}\"");
             }
             else
             {
-                key.DeleteValue(RunKeyName, throwOnMissingValue: false);
+                key.DeleteValue(AppName, throwOnMissingValue: false);
             }
         }
     }
